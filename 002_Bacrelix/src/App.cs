@@ -1,0 +1,31 @@
+using System;
+using System.Windows;
+
+namespace Bacrelix;
+
+public class App : Application
+{
+    private bool _contentLoaded;
+
+    [System.Diagnostics.DebuggerNonUserCode]
+    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.13.0")]
+    public void InitializeComponent()
+    {
+        if (this._contentLoaded != false)
+            return;
+        this._contentLoaded = true;
+        Uri resourceLocater = new Uri("/Bacrelix;component/app.xaml", UriKind.Relative);
+        Application.LoadComponent((object) this, resourceLocater);
+    }
+
+    [System.Diagnostics.DebuggerNonUserCode]
+    [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.13.0")]
+    [STAThread]
+    public static void Main()
+    {
+        App app = new App();
+        app.InitializeComponent();
+        app.Run();
+    }
+    protected override void OnStartup(StartupEventArgs e) { base.OnStartup(e); Localization.Initialize(e.Args); MainWindow w = new(); MainWindow = w; w.InitializeUpdater(); w.Show(); }
+}
