@@ -47,11 +47,6 @@ public sealed record WriteResult(
     string Detail);
 
 /// <summary>
-/// Ip and Mstp name the two link types offered.
-/// </summary>
-public enum LinkKind { Ip, Mstp }
-
-/// <summary>
 /// The codec at the edge between the text the UI shows and edits and BacnetValue's shape.
 /// </summary>
 public static class ValueCodec

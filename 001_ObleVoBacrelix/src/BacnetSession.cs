@@ -19,7 +19,7 @@ public sealed class BacnetSession : IDisposable
     {
         settings.Validate();
         this.settings = settings;
-        transport ??= settings.Link == LinkKind.BacnetIp
+        transport ??= settings.Link == LinkKind.Ipv4Bvlc
             ? new BacnetIpUdpProtocolTransport(settings.LocalPort, false, false, 1472, settings.LocalIp, BacnetMaxAdpu.MAX_APDU1476)
             : SerialTransport.Mstp(settings.SerialPort, settings.BaudRate, settings.SourceMac, settings.MaxMaster, settings.MaxInfoFrames);
         client = new BacnetClient(transport, settings.TimeoutMs, 1)
@@ -46,7 +46,7 @@ public sealed class BacnetSession : IDisposable
         try
         {
             await Task.Run(client.Start, token).ConfigureAwait(false);
-            Trace?.Invoke("CONNECTED · " + (settings.Link == LinkKind.BacnetIp
+            Trace?.Invoke("CONNECTED · " + (settings.Link == LinkKind.Ipv4Bvlc
                 ? settings.LocalIp + ":" + settings.LocalPort + " UDP"
                 : settings.SerialPort + " / " + settings.BaudRate + " / MAC " + settings.SourceMac));
         }
@@ -80,7 +80,7 @@ public sealed class BacnetSession : IDisposable
         try
         {
             devices.Clear();
-            var destination = settings.Link == LinkKind.BacnetIp && settings.TargetIp.Length > 0 ? new BacnetAddress(BacnetAddressTypes.IP, settings.TargetIp + ":" + settings.TargetPort) : null;
+            var destination = settings.Link == LinkKind.Ipv4Bvlc && settings.TargetIp.Length > 0 ? new BacnetAddress(BacnetAddressTypes.IP, settings.TargetIp + ":" + settings.TargetPort) : null;
             Trace?.Invoke("WHO-IS · " + (destination?.ToString() ?? "local broadcast") + " · " + settings.LowInstance + "–" + settings.HighInstance);
             await Task.Run(() => client.WhoIs(settings.LowInstance, settings.HighInstance, destination), linked.Token).ConfigureAwait(false);
             await Task.Delay(settings.DiscoveryMs, linked.Token).ConfigureAwait(false);
