@@ -12,6 +12,7 @@ public class RuleTests
     {
         var json = Bus.ToJson();
         Assert.Contains("\"Mstp\"", json);
+        Assert.Contains("\"BusSettingsConfirmed\": false", json);
         Assert.Equal(Bus with { BusSettingsConfirmed = false }, ConnectionSettings.FromJson(json));
         Assert.Throws<ArgumentException>(() => ConnectionSettings.FromJson(json.Replace("76800", "4800")));
     }

@@ -24,7 +24,7 @@ public class SessionTests
     private static Task<PropertyRead> Read(BacnetSession session, BacnetPropertyIds property) => session.ReadAsync(session.Devices[0], Setpoint, property, uint.MaxValue, None);
 
     [Fact]
-    public async Task Discovery_names_the_device_within_the_instance_range()
+    public async Task Discovery_names_the_device_and_lists_no_instance_outside_the_range()
     {
         var (device, session) = await Connect(new());
         using (device) using (session)
@@ -32,8 +32,18 @@ public class SessionTests
             var found = Assert.Single(session.Devices);
             Assert.Equal((1234u, "Device stand-in 1234", "Stand-in Vendor", "BacnetDevice"), (found.Instance, found.Name, found.Vendor, found.Model));
         }
-        (device, session) = await Connect(new() { LowInstance = 1235 });
-        using (device) using (session) Assert.Empty(session.Devices);
+        // I-Ams that reach the session whatever it asked for, sent by hand: only the one within the range is listed.
+        var port = Interlocked.Add(ref nextPort, 2);
+        using var link = new BacnetIpUdpProtocolTransport(port, true, false, 1472, "127.0.0.1", BacnetMaxAdpu.MAX_APDU1476);
+        link.Start();
+        using var ranged = new BacnetSession(new() { LowInstance = 1235, HighInstance = 1300, LocalIp = "127.0.0.1", LocalPort = port + 1, TargetIp = "127.0.0.1", TargetPort = port, DiscoveryMs = 1000, TimeoutMs = 250 });
+        await ranged.StartAsync();
+        var discovery = ranged.DiscoverAsync(None);
+        foreach (var instance in new uint[] { 1234, 1300, 1301 })
+            link.Send(Npdu.Encode(null, false, new BacnetWriter().Raw(0x10, 0).ObjectId(12, false, new(BacnetObjectTypes.OBJECT_DEVICE, instance))
+                .Unsigned(2, false, 1476).Unsigned(9, false, 3).Unsigned(2, false, 999).ToArray()), new BacnetAddress(BacnetAddressTypes.IP, "127.0.0.1:" + (port + 1)));
+        await discovery;
+        Assert.Equal(1300u, Assert.Single(ranged.Devices).Instance);
     }
 
     [Fact]
