@@ -10,12 +10,20 @@ public class SessionTests
     private static readonly BacnetObjectId Setpoint = new(BacnetObjectTypes.OBJECT_ANALOG_VALUE, 1);
     private static readonly CancellationToken None = CancellationToken.None;
 
+    /// <summary>A transport on a fresh loopback port, and the settings that aim a session at it from the next port.</summary>
+    private static (BacnetIpUdpProtocolTransport, ConnectionSettings) Loopback(ConnectionSettings settings)
+    {
+        var port = Interlocked.Add(ref nextPort, 2);
+        return (new(port, true, false, 1472, "127.0.0.1", BacnetMaxAdpu.MAX_APDU1476),
+            settings with { LocalIp = "127.0.0.1", LocalPort = port + 1, TargetIp = "127.0.0.1", TargetPort = port, DiscoveryMs = 1000 });
+    }
+
     /// <summary>A device on its own port, and a session beside it that has run discovery.</summary>
     private static async Task<(BacnetDevice, BacnetSession)> Connect(ConnectionSettings settings)
     {
-        var port = Interlocked.Add(ref nextPort, 2);
-        var device = new BacnetDevice(new BacnetIpUdpProtocolTransport(port, true, false, 1472, "127.0.0.1", BacnetMaxAdpu.MAX_APDU1476), 1234);
-        var session = new BacnetSession(settings with { LocalIp = "127.0.0.1", LocalPort = port + 1, TargetIp = "127.0.0.1", TargetPort = port, DiscoveryMs = 1000, TimeoutMs = 500 });
+        var (link, loopback) = Loopback(settings with { TimeoutMs = 500 });
+        var device = new BacnetDevice(link, 1234);
+        var session = new BacnetSession(loopback);
         await session.StartAsync();
         await session.DiscoverAsync(None);
         return (device, session);
@@ -33,17 +41,18 @@ public class SessionTests
             Assert.Equal((1234u, "Device stand-in 1234", "Stand-in Vendor", "BacnetDevice"), (found.Instance, found.Name, found.Vendor, found.Model));
         }
         // I-Ams that reach the session whatever it asked for, sent by hand: only the one within the range is listed.
-        var port = Interlocked.Add(ref nextPort, 2);
-        using var link = new BacnetIpUdpProtocolTransport(port, true, false, 1472, "127.0.0.1", BacnetMaxAdpu.MAX_APDU1476);
+        var (link, settings) = Loopback(new() { LowInstance = 1235, HighInstance = 1300, TimeoutMs = 250 });
         link.Start();
-        using var ranged = new BacnetSession(new() { LowInstance = 1235, HighInstance = 1300, LocalIp = "127.0.0.1", LocalPort = port + 1, TargetIp = "127.0.0.1", TargetPort = port, DiscoveryMs = 1000, TimeoutMs = 250 });
-        await ranged.StartAsync();
-        var discovery = ranged.DiscoverAsync(None);
-        foreach (var instance in new uint[] { 1234, 1300, 1301 })
-            link.Send(Npdu.Encode(null, false, new BacnetWriter().Raw(0x10, 0).ObjectId(12, false, new(BacnetObjectTypes.OBJECT_DEVICE, instance))
-                .Unsigned(2, false, 1476).Unsigned(9, false, 3).Unsigned(2, false, 999).ToArray()), new BacnetAddress(BacnetAddressTypes.IP, "127.0.0.1:" + (port + 1)));
-        await discovery;
-        Assert.Equal(1300u, Assert.Single(ranged.Devices).Instance);
+        using (link) using (var ranged = new BacnetSession(settings))
+        {
+            await ranged.StartAsync();
+            var discovery = ranged.DiscoverAsync(None);
+            foreach (var instance in new uint[] { 1234, 1300, 1301 })
+                link.Send(Npdu.Encode(null, false, new BacnetWriter().Raw(0x10, 0).ObjectId(12, false, new(BacnetObjectTypes.OBJECT_DEVICE, instance))
+                    .Unsigned(2, false, 1476).Unsigned(9, false, 3).Unsigned(2, false, 999).ToArray()), new BacnetAddress(BacnetAddressTypes.IP, "127.0.0.1:" + settings.LocalPort));
+            await discovery;
+            Assert.Equal(1300u, Assert.Single(ranged.Devices).Instance);
+        }
     }
 
     [Fact]
