@@ -11,11 +11,10 @@ public class App : Application
     [System.CodeDom.Compiler.GeneratedCode("PresentationBuildTasks", "10.0.13.0")]
     public void InitializeComponent()
     {
-        if (this._contentLoaded != false)
+        if (_contentLoaded)
             return;
-        this._contentLoaded = true;
-        Uri resourceLocater = new Uri("/Bacrelix;component/app.xaml", UriKind.Relative);
-        Application.LoadComponent((object) this, resourceLocater);
+        _contentLoaded = true;
+        Application.LoadComponent(this, new Uri("/Bacrelix;component/app.xaml", UriKind.Relative));
     }
 
     [System.Diagnostics.DebuggerNonUserCode]
