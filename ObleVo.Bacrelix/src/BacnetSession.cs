@@ -64,7 +64,7 @@ public sealed class BacnetSession : IDisposable
     {
         // Drops I-Am replies outside a discovery window, above the highest valid device instance
         // 4194302, outside the configured range, or once 256 devices are stored.
-        if (Volatile.Read(ref discovering) == 0 || id > 4194302 || (long)id < settings.LowInstance || (long)id > settings.HighInstance || devices.Count >= 256) return;
+        if (Volatile.Read(ref discovering) == 0 || id > 4194302 || id < settings.LowInstance || id > settings.HighInstance || devices.Count >= 256) return;
         var device = new DeviceInfo(id, Copy(address), maxApdu, vendor, segmentation);
         if (!devices.TryAdd(device.Key, device)) return;
         // Marks every entry with the same instance but a different Key as a duplicate, including
@@ -158,7 +158,7 @@ public sealed class BacnetSession : IDisposable
             if (seen.Add(oid)) result.Add(oid);
             progress?.Invoke((int)i, limit);
         }
-        return new BrowseResult(count, result, count > (uint)limit);
+        return new BrowseResult(count, result, count > limit);
     }
 
     public async Task<ObjectSnapshot> SnapshotAsync(DeviceInfo device, BacnetObjectId oid, CancellationToken token)
