@@ -192,7 +192,7 @@ public sealed class BacnetSession : IDisposable
             int apduBytes = value.Value switch
             {
                 string s => System.Text.Encoding.UTF8.GetByteCount(s) + 8,
-                byte[] y => y.Length + 5,
+                byte[] octets => octets.Length + 5,
                 _ => 9
             };
             if (device.MaxApdu > 0 && apduBytes + 24 > device.MaxApdu) throw new ArgumentException("Value exceeds the device's advertised APDU size.");
