@@ -140,7 +140,7 @@ public static class ValueCodec
             "Real" => float.Parse(trimmed, System.Globalization.NumberStyles.Float, inv),
             "Double" => double.Parse(trimmed, System.Globalization.NumberStyles.Float, inv),
             // The limit counts UTF-8 bytes, not UTF-16 units.
-            "String" when System.Text.Encoding.UTF8.GetByteCount(text) > 2 * 120
+            "String" when System.Text.Encoding.UTF8.GetByteCount(text) > 240
                 => throw new ArgumentException("String is limited to 240 UTF-8 bytes."),
             "String" => text,
             "ObjectIdentifier" => ObjectId(text),
